@@ -13,7 +13,7 @@ namespace GTA
 {
     public enum Control
     {
-        VehicleAccelerate, VehicleBrake, VehicleHandbrake, VehicleFlyThrottleUp, VehicleFlyThrottleDown,
+        VehicleAccelerate, VehicleBrake, VehicleHandbrake, VehicleFlyThrottleUp,
         FrontendUp, FrontendDown, FrontendLeft, FrontendRight, FrontendAccept, FrontendCancel
     }
 

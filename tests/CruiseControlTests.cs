@@ -318,6 +318,16 @@ public class CruiseControlTests : IDisposable
         Assert.Contains("MaxSpeed: 9999; set: ;", states[1]);
     }
 
+    [Fact]
+    public void Speedlimiter_Smooth_DisablesThrottleAboveTarget()
+    {
+        Config("CC_MODE_IDX=2");
+
+        string output = Play("speed 30", "key Decimal", "tick", "state");
+
+        Assert.EndsWith("set: ; disabled: VehicleAccelerate, VehicleFlyThrottleUp", State(output).TrimEnd());
+    }
+
     [Theory]
     [InlineData("key W", "Gas operated manually.")]
     [InlineData("down S", "Brakes used.")]
