@@ -306,6 +306,19 @@ public class CruiseControlTests : IDisposable
     }
 
     [Fact]
+    public void Automatic_Classic_ThrottleIsThePercentOnlyWhileSmoothAccelerationIsOn()
+    {
+        Config("SMOOTHACCELERATION=True", "AAPP_IDX=9", "USE_PID=False");
+        Assert.Contains("set: VehicleAccelerate=0.5,", State(Play("speed 20", "key Decimal", "tick", "state")));
+
+        Config("USE_PID=False");
+        string output = Play("key Add", "key Down", "key Enter", "key Down", "key Right", "key Back", "key Back",
+            "speed 20", "key Decimal", "tick", "state");
+        Assert.Contains("< 55 >", output);
+        Assert.Contains("set: VehicleAccelerate=1,", State(output));
+    }
+
+    [Fact]
     public void Speedlimiter_Classic_CapsBelowTargetLiftsAbove()
     {
         Config("CC_MODE_IDX=2", "USE_PID=False");
