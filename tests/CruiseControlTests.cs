@@ -67,13 +67,14 @@ public class CruiseControlTests : IDisposable
     public void Start_ReadsConfigAndLanguageFile()
     {
         File.WriteAllLines(ConfigPath, new[] { "[SETTINGS]", "UNIT_IDX=1", "TARGETSPEED=50", "[LANGUAGE]", "LANGUAGE=XX" });
-        File.WriteAllLines(Path.Combine(game, "scripts", "CC.NET", "language", "XX.ini"), new[] { "[LANGUAGE]", "LANG_CC_ENGAGED=Tempomat an" });
+        File.WriteAllLines(Path.Combine(game, "scripts", "CC.NET", "language", "XX.ini"), new[] { "[LANGUAGE]", "LANG_CC_ENGAGED=Tempomat an", "LANG_CB_SMOOTH_CC=Sanfter Tempomat" });
 
-        string output = Play("key Decimal");
+        string output = Play("key Decimal", "key Add", "key Up", "key Up", "key Up", "key Enter");
 
         Assert.Contains("started Cruise_Control", output);
         Assert.Contains("subtitle: Tempomat an!", output);
         Assert.Contains("Target speed: 50 mph", output);
+        Assert.Contains("> Sanfter Tempomat  [x]", output);
     }
 
     [Fact]
