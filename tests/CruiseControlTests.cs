@@ -146,6 +146,7 @@ public class CruiseControlTests : IDisposable
         string output = Play("key Add", "key Up", "key Enter");
 
         Assert.Contains("notify: Error:Failed To save settings.", output);
+        Assert.DoesNotContain("saved!", output);
     }
 
     [Fact]
