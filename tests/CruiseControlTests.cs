@@ -263,6 +263,10 @@ public class CruiseControlTests : IDisposable
 
         Assert.Contains("Target speed: 72 km/h", output);
         Assert.Contains("VehicleAccelerate=1", State(output));
+
+        // Gas used while engaged, with manual gas not disengaging: its release keeps CC on.
+        Config("RELEASE_GAS=True", "DC_MG=False");
+        Assert.DoesNotContain("CC disengaged", Play("speed 20", "key Decimal", "down W", "tick", "up W", "pad RT", "tick", "pad", "tick"));
     }
 
     [Fact]
